@@ -23,10 +23,11 @@ namespace AdServer
 			HttpListener listener = new HttpListener();
 			listener.Prefixes.Add("http://+:" + port + "/");
 			listener.Start();
+			string authorization = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(login));
 			Task.Run(() =>
 			{
 				while (true)
-					Answer(listener.GetContext(), folder, "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(login)));
+					Answer(listener.GetContext(), folder, authorization);
 			});
 		}
 
