@@ -46,8 +46,8 @@ public class CoreTests
 		Assert.True(core.isOnline);
 		Assert.Equal(new[] { "Racer", "Lemonade" }, core.adDataList.Select(ad => ad.title));
 		Ad first = core.adDataList[0], second = core.adDataList[1];
-		Assert.Equal("http://ads-api.example/video-1.mp4", first.url);
-		Assert.Equal("http://ads-api.example/video-1.png", first.thumbnail);
+		Assert.Equal("https://ads-api.example/video-1.mp4", first.url);
+		Assert.Equal("https://ads-api.example/video-1.png", first.thumbnail);
 		Assert.Equal(30, first.duration);
 		Assert.False(first.allowSkip);
 		Assert.Equal(default(DateTime), first.startTime);
@@ -69,7 +69,7 @@ public class CoreTests
 	{
 		Ad downloaded = null;
 		VSEvent.onDownloaded = (ad, autoLoad) => downloaded = autoLoad ? ad : null;
-		Ad list = new Ad { id = "list", url = " http://ads-api.example/ads.json " };
+		Ad list = new Ad { id = "list", url = " https://ads-api.example/ads.json " };
 		core.DownloadAd(list, true);
 
 		Assert.Same(list, downloaded);
@@ -80,14 +80,19 @@ public class CoreTests
 		core.DownloadAd(new Ad { id = "../x", url = list.url }, true);
 		Assert.Null(downloaded);
 		Assert.False(File.Exists(Path.Combine(Application.persistentDataPath, "x")));
+
+		core.DownloadAd(new Ad { id = "missing", url = "https://ads-api.example/missing.mp4" }, true);
+		Assert.Null(downloaded);
+		Assert.Equal(3, Lines("Warning: Redownload ad"));
+		Assert.False(core.IsDownloading);
 	}
 
 	[Fact]
 	public void PostSendsTheTrackData()
 	{
 		core.GetData("user", "secret");
-		core.Post(VSCore.PostType.Track, "{\"id\":\"video-1\"}");
+		core.Post(VSCore.PostType.Track, "{\"id\":\"vidéo-1\"}");
 
-		Assert.Equal(1, Lines("/api/track: {\"id\":\"video-1\"}"));
+		Assert.Equal(1, Lines("/api/track: {\"id\":\"vidéo-1\"}"));
 	}
 }

@@ -19,8 +19,9 @@ namespace UnityEngine
 			while (routine.MoveNext())
 			{
 				WWW www = routine.Current as WWW;
+				WaitForSeconds wait = routine.Current as WaitForSeconds;
 				if (www == null)
-					Thread.Sleep(10);
+					Thread.Sleep(wait == null ? 10 : (int)(wait.seconds * 1000));
 				while (www != null && !www.isDone)
 					Thread.Sleep(1);
 			}
@@ -29,6 +30,16 @@ namespace UnityEngine
 
 	public class WaitForEndOfFrame
 	{
+	}
+
+	public class WaitForSeconds
+	{
+		public readonly float seconds;
+
+		public WaitForSeconds(float seconds)
+		{
+			this.seconds = seconds;
+		}
 	}
 
 	public class WWW : IDisposable

@@ -17,9 +17,9 @@ namespace QuameTix.Core
        	private Dictionary<string,string> 	headers;
         private byte[]                    	rawData = null;
 		
-		private string      adAuthUrl   = "http://ads-api.example/api/ads";
-		private string      trackUrl    = "http://ads-api.example/api/track"; 
-		private string      appUrl      = "http://ads-api.example/api/app"; 
+		private string      adAuthUrl   = "https://ads-api.example/api/ads";
+		private string      trackUrl    = "https://ads-api.example/api/track"; 
+		private string      appUrl      = "https://ads-api.example/api/app"; 
 		public 	List<Ad>    adDataList  = new List<Ad>();
 		
 		private float       downloadProgress 	= 0.0f;
@@ -157,7 +157,7 @@ namespace QuameTix.Core
 			_mb.StartCoroutine(Download(ad, autoLoad));
 		}
 		
-		IEnumerator Download(Ad ad, bool autoLoad)
+		IEnumerator Download(Ad ad, bool autoLoad, int retries = 0)
 		{
             if (IsDownloading)
             {
@@ -207,14 +207,16 @@ namespace QuameTix.Core
                 {
                     if (!www.error.Contains("Could not resolve host")) failed = true;
                     Debug.Log(www.error);
+                    downloadProgress = 0;
                 }
                 www.Dispose();
             }
             Resources.UnloadUnusedAssets();
 			
-			if(failed){
+			if(failed && retries < 3){
 				Debug.LogWarning("Redownload ad");
-				DownloadAd(ad, autoLoad);
+				yield return new WaitForSeconds(1);
+				_mb.StartCoroutine(Download(ad, autoLoad, retries + 1));
 			}
 		}
 
@@ -259,7 +261,7 @@ namespace QuameTix.Core
 		IEnumerator PostData(string url, string data)
 		{
 			Debug.Log("Postdata: " + data);
- 			byte[] databyte = Encoding.ASCII.GetBytes(data);
+ 			byte[] databyte = Encoding.UTF8.GetBytes(data);
 			
 			WWWForm form = new WWWForm();
            	form.AddField("body", Convert.ToBase64String(databyte));
