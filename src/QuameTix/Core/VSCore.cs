@@ -200,15 +200,13 @@ namespace QuameTix.Core
                     {
                         Debug.LogError("Invalid ad id for download : " + ad.id);
                     }
-					
-					downloadProgress = 0;
                 }
                 else
                 {
                     if (!www.error.Contains("Could not resolve host")) failed = true;
                     Debug.Log(www.error);
-                    downloadProgress = 0;
                 }
+                downloadProgress = 0;
                 www.Dispose();
             }
             Resources.UnloadUnusedAssets();
