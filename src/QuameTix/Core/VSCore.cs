@@ -182,11 +182,11 @@ namespace QuameTix.Core
 
                 if (string.IsNullOrEmpty(www.error))
                 {
-                    var path = @Application.persistentDataPath + "/Data";
+                    var path = Application.persistentDataPath + "/Data";
                     if (!System.IO.Directory.Exists(path))
                         System.IO.Directory.CreateDirectory(path);
 
-                    var fileName = path + @"/" + ad.id;
+                    var fileName = path + "/" + ad.id;
 
                     if (IsInsideFolder(path, fileName))
                     {
